@@ -82,7 +82,7 @@ static class Protocol
         // while 8001×5000 fails.
         if(width==0||height==0||(ulong)width*height>40_000_000)throw new InvalidDataException("image_limit");
     }
-    internal static string Proof(byte[] secret,string role,string nonce,Guid vm,string sid,string session,string operation,JsonNode? paths)
+    internal static string Proof(byte[] secret,string role,string nonce,Guid vm,string sid,string session,string operation="",JsonNode? paths=null)
     {
         // The fields are encoded as a JSON array, so each one's boundaries are unambiguous. The
         // paths are embedded as their own JSON text, or "" when absent, and the GUID uses the D
