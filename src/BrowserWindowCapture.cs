@@ -370,7 +370,7 @@ internal static class BrowserWindowCapture
                 // captured and the part that overlaps the render surface is mapped into page
                 // space. With a 1600-pixel surface and an 800-wide page the scale is 0.5, so an
                 // overlap starting 20 pixels into the surface lands at page X plus 10.
-                byte[] pixels=await GuestWindowCapture.Capture(resolved.Pin.Window,resolved.Pin.Process.Id,resolved.Client.Width,resolved.Client.Height,()=>Validate(resolved.Pin),proof["blankDocument"]?.GetValue<bool>()==true,false);
+                byte[] pixels=await GallebexGraphicsCapture.Capture(resolved.Pin.Window,resolved.Pin.Process.Id,resolved.Client.Width,resolved.Client.Height,()=>Validate(resolved.Pin),proof["blankDocument"]?.GetValue<bool>()==true,false);
                 Rectangle overlap=Rectangle.Intersect(resolved.Surface,resolved.Client);
                 Rectangle crop=new(overlap.X-resolved.Client.X,overlap.Y-resolved.Client.Y,overlap.Width,overlap.Height);
                 double scaleX=(double)resolved.Width/resolved.Surface.Width,scaleY=(double)resolved.Height/resolved.Surface.Height;
@@ -379,7 +379,7 @@ internal static class BrowserWindowCapture
             // Draw popups bottom-up, each cropped to the visible frame.
             foreach(Popup popup in Enumerable.Reverse(resolved.Popups))
             {
-                byte[] pixels=await GuestWindowCapture.Capture(popup.Window,resolved.Pin.Process.Id,popup.Client.Width,popup.Client.Height,()=>{
+                byte[] pixels=await GallebexGraphicsCapture.Capture(popup.Window,resolved.Pin.Process.Id,popup.Client.Width,popup.Client.Height,()=>{
                     Validate(resolved.Pin);
                     if(GetWindowThreadProcessId(popup.Window,out uint owner)==0||owner!=(uint)resolved.Pin.Process.Id||
                         GetAncestor(popup.Window,3)!=resolved.Pin.Window||!GetWindowRect(popup.Window,out Rect bounds)||
