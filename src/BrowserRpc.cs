@@ -849,7 +849,7 @@ internal static class BrowserRpc
                 // Replace every client-writable marker before any copy payload is
                 // emitted. A marker replayed from a compromised page must not be
                 // able to certify a receipt-less copy from a different project.
-                if (clipboard != null && reply["events"] is JsonArray eventValues)
+                if (reply["events"] is JsonArray eventValues)
                 {
                     foreach (var eventValue in eventValues.OfType<JsonObject>())
                     {
@@ -857,16 +857,18 @@ internal static class BrowserRpc
                         {
                             continue;
                         }
-                        // Clipboard text is removed from each event before the reply leaves. The
-                        // receipt is built from the revision recorded for the event's context. An
-                        // unknown context, or a receipt that fails, marks the event copy-expired.
+                        // Clipboard text and any page-written receipt are removed from each event
+                        // before the reply leaves. The receipt is built from the revision recorded
+                        // for the event's context. No clipboard agent, an unknown context, or a
+                        // receipt that fails, marks the event copy-expired.
                         var sensitive = eventValue["value"] as JsonObject;
                         var context = sensitive?["context"]?.GetValue<string>() ?? "";
                         sensitive?.Remove("text");
+                        sensitive?.Remove("receipt");
                         eventValue["type"] = "native-clipboard";
                         try
                         {
-                            if (!CopyRevisions.TryGetValue(context, out var expected))
+                            if (clipboard == null || !CopyRevisions.TryGetValue(context, out var expected))
                             {
                                 throw new InvalidDataException("copy_context_expired");
                             }

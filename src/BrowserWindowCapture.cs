@@ -267,6 +267,9 @@ internal static class BrowserWindowCapture
         IntPtr previousDpi=SetThreadDpiAwarenessContext(new IntPtr(-4));
         try
         {
+        // Decorate and input may resolve on different threads, so the pins are used under their
+        // own lock, as Close clears them.
+        lock(Windows){
         JsonObject window=proof["window"] as JsonObject??throw new InvalidDataException("browser_window_proof_invalid");
         int windowID=window["windowId"]?.GetValue<int>()??0;
         JsonObject bounds=window["bounds"] as JsonObject??throw new InvalidDataException("browser_window_proof_invalid");
@@ -342,7 +345,7 @@ internal static class BrowserWindowCapture
         return new(current2,frame.Box,client,surface,[.. popups],inline,ambiguousFocus,target,proof["document"]?.GetValue<string>()??"",
             proof["id"]?.GetValue<string>()??"",revision,proof["x"]?.GetValue<int>()??0,proof["y"]?.GetValue<int>()??0,
             proof["width"]?.GetValue<int>()??0,proof["height"]?.GetValue<int>()??0);
-        }finally{if(previousDpi!=IntPtr.Zero)SetThreadDpiAwarenessContext(previousDpi);}
+        }}finally{if(previousDpi!=IntPtr.Zero)SetThreadDpiAwarenessContext(previousDpi);}
     }
     /// <summary>
     /// Turns a frame from Node into its public form. It checks that the native proof names the
@@ -772,8 +775,8 @@ internal static class BrowserWindowCapture
         // The set is copied under its lock, so the resets run outside it.
         lock(browserLeases)leases=browserLeases.ToArray();
         foreach(NativeInputCoordinator.Lease lease in leases)NativeGuestInput.ResetLease(lease);
-        foreach(Pin pin in Windows.Values)pin.Process.Dispose();
-        Windows.Clear();
+        lock(Windows){foreach(Pin pin in Windows.Values)pin.Process.Dispose();
+        Windows.Clear();}
         last=null;publicTarget="";cachedOverlay=null;lastFrame=null;lastSequence="";
     }
     /// <summary>

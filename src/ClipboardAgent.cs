@@ -210,7 +210,9 @@ sealed class ClipboardAgent:Control
    // A sequence change while reading drops the payload without updating observed, so the next Tick
    // reads the newer content.
    if(!SessionGuard.Available()||GetClipboardSequenceNumber()!=sequence)return;observed=sequence;payload["source"]="guest";Publish(payload);}
-  catch{if(SessionGuard.Available()){observed=sequence;Publish(new JsonObject{["error"]="clipboard_selection_unavailable"});}}
+  // A failure after a newer write, such as a remote Apply that cancelled the copy, leaves observed
+  // as that write recorded it.
+  catch{if(SessionGuard.Available()&&GetClipboardSequenceNumber()==sequence){observed=sequence;Publish(new JsonObject{["error"]="clipboard_selection_unavailable"});}}
   finally{reading=false;}}
  /// <summary>
  /// Release messages only unpin copies and need no session. Any other message first cancels a

@@ -400,6 +400,7 @@ internal static class GallebexGraphicsCapture
                 arrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
             }
             using (frame)
+            try
             {
             // A frame with the same arrival time as the cached result needs no new encode.
             if (encoded != null && timestamp == frame.SystemRelativeTime)
@@ -423,6 +424,14 @@ internal static class GallebexGraphicsCapture
                 preserveAlpha ? BitmapAlphaMode.Straight : BitmapAlphaMode.Ignore);
             await LoadPixels(normalized);
             return await CompleteFrame(normalized, frame, point.X, point.Y, validate);
+            }
+            catch
+            {
+                // The failed frame was taken from latest, so the cached PNG no longer stands for the
+                // newest content: the next read waits for a new frame and encodes it afresh.
+                encoded = null;
+                previousPixels = null;
+                throw;
             }
         }
 

@@ -92,6 +92,10 @@ AccessControlType.Allow));
 						string target = Path.Combine(path, $"events-{index}.jsonl");
 						if (File.Exists(old)) File.Move(old, target, true);
 					}
+					// A file made again under the moved name keeps the old creation time through file
+					// tunnelling, so the new file is created here and stamped with this day.
+					using (File.Create(file)) { }
+					File.SetCreationTimeUtc(file, now);
 				}
 				File.AppendAllText(file, line, Protocol.Utf8);
 				// Updated only after the append succeeds; any exception inside the try is

@@ -50,9 +50,17 @@ Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86
 								.Equals(expected, StringComparison.OrdinalIgnoreCase)) continue;
 					}
 					// git_bash points at a shell two folders deep, so C:\Git\bin\bash.exe maps to
-					// C:\Git\cmd\git.exe, which is reported as git.
-					if (name == "git_bash") tools["git"] = await Version(Path.Combine(
-						Path.GetDirectoryName(Path.GetDirectoryName(executable)!)!, "cmd", "git.exe"), token);
+					// C:\Git\cmd\git.exe, which is reported as git. That file runs only when it also
+					// matches the receipt's git_sha256.
+					if (name == "git_bash") {
+						string git = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(executable)!)!, "cmd", "git.exe");
+						if (!File.Exists(git)) continue;
+						using (FileStream file = File.OpenRead(git)) {
+							if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(file))
+									.Equals(receipt["git_sha256"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase)) continue;
+						}
+						tools["git"] = await Version(git, token);
+					}
 					else tools[name] = await Version(executable, token);
 				}
 			}
@@ -103,7 +111,7 @@ as JsonObject;
 			};
 			result["installed"] = missing.Count == 0;
 			result["missing"] = missing;
-		} catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) {
+		} catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or InvalidDataException) {
 			result["error"] = "客机尚无可核验的组件记录，请同步环境组件。";
 		}
 		return result;

@@ -125,13 +125,15 @@ internal static class NativeSafetyRpc
     private static async Task<JsonObject> Probe(string path, CancellationToken token)
     {
         // Uses no proxy and follows no redirects, so the status reflects the direct first
-        // response, with a 15-second overall limit.
+        // response, with a 15-second overall limit that the linked source carries through the
+        // body read as well.
         using var handler = new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false }; using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token); timeout.CancelAfter(TimeSpan.FromSeconds(15));
         try {
-            using var response = await client.GetAsync("http://198.18.0.254/" + path, HttpCompletionOption.ResponseHeadersRead, token);
-            using var body = await response.Content.ReadAsStreamAsync(token);
+            using var response = await client.GetAsync("http://198.18.0.254/" + path, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            using var body = await response.Content.ReadAsStreamAsync(timeout.Token);
             using var buffer = new MemoryStream(); var chunk = new byte[1024]; int count;
-            while ((count = await body.ReadAsync(chunk, token)) != 0)
+            while ((count = await body.ReadAsync(chunk, timeout.Token)) != 0)
             {
                 // Reads in 1024-byte chunks and rejects a body over 4096 bytes before copying it.
                 if (buffer.Length + count > 4096) throw new InvalidDataException("safety_response_limit");
@@ -141,7 +143,7 @@ internal static class NativeSafetyRpc
             // which Run reports as "probe_failed".
             var parsed = JsonNode.Parse(buffer.ToArray()) as JsonObject;
             return new JsonObject { ["status"] = (int)response.StatusCode, ["ip"] = parsed?["ip"]?.GetValue<string>() ?? "" };
-        } catch (HttpRequestException) { return new JsonObject { ["status"] = 0, ["ip"] = "" }; } catch (TaskCanceledException) when (!token.IsCancellationRequested) { return new JsonObject { ["status"] = 0, ["ip"] = "" }; }
+        } catch (HttpRequestException) { return new JsonObject { ["status"] = 0, ["ip"] = "" }; } catch (OperationCanceledException) when (!token.IsCancellationRequested) { return new JsonObject { ["status"] = 0, ["ip"] = "" }; }
     }
     private static async Task<bool> PublicDNS(string nonce, CancellationToken token)
     {

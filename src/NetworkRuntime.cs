@@ -112,6 +112,7 @@ internal static partial class NetworkRuntime
                                 {
                                 }
                             }
+                            catch when (token.IsCancellationRequested) { }
                             finally { socket.Dispose(); slots.Release(); lock (active) active.Remove(task!); }
                         }, CancellationToken.None);
                         active.Add(task);

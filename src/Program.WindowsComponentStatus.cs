@@ -101,7 +101,7 @@ internal static class WindowsComponentStatus
         bool bi=Flag("installed"),br=session&&registered.Contains("browser")&&bi&&Flag("network_configured");
         components["browser"]=new JsonObject{
             ["registered"]=registered.Contains("browser"),["installed"]=bi,
-            ["ready"]=br,["reason"]=br?"":!session?"requires_gui_login":!bi?"browser_components_missing":"browser_network_unavailable"};
+            ["ready"]=br,["reason"]=br?"":!session?"requires_gui_login":!bi?"browser_components_missing":!Flag("network_configured")?"browser_network_unavailable":""};
         // Editor readiness depends on browser readiness, and its registered value comes from the
         // browser capability.
         bool ei=Flag("editor_installed"),er=br&&ei;

@@ -31,10 +31,11 @@ internal static class WindowsEditorServer
         "^[a-f0-9]{40}$",
         RegexOptions.CultureInvariant);
     /// <summary>
-    /// The port pattern rejects a leading zero, so a printed port of 0 never matches.
+    /// The port pattern rejects a leading zero, so a printed port of 0 never matches, and needs
+    /// the character after the port, so digits still to come in the next read are not cut off.
     /// </summary>
     private static readonly Regex Listening = new(
-        @"Web UI available at (http://127\.0\.0\.1:[1-9][0-9]*)",
+        @"Web UI available at (http://127\.0\.0\.1:[1-9][0-9]*)(?=[^0-9])",
         RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -154,6 +155,8 @@ internal static class WindowsEditorServer
                 CopyPackage(Path.Combine(root, "vscode-server"), staging, token);
                 Directory.Move(staging, package);
             }
+            // Another Open may have moved its complete copy into place first.
+            catch (IOException) when (Directory.Exists(package)) { }
             finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
         }
         if (!File.Exists(Path.Combine(package, "bin", "code-server.cmd")))
@@ -226,7 +229,7 @@ internal static class WindowsEditorServer
     /// <summary>
     /// Reads until end of stream even after a match, so the child never stalls on a full pipe.
     /// </summary>
-    private static async Task Drain(
+    internal static async Task Drain(
         StreamReader reader,
         TaskCompletionSource<string> listening)
     {

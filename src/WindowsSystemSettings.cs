@@ -68,6 +68,7 @@ static class WindowsSystemSettings
                 ["browser_language"] = config["language"]?.DeepClone()
             });
         config["timezone"] = zone;
+        config["locale"] = locale;
         config["language"] = language;
         // The new config is published before the system change, and failures below roll it back.
         PublishConfig(configPath, System.Text.Encoding.UTF8.GetBytes(
