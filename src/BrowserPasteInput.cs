@@ -38,7 +38,7 @@ internal static class BrowserPasteInput
         if (Transfers.Count >= 4 ||
             tab != proof["id"]?.GetValue<string>() ||
             length < 0 ||
-            length > (mime == "text/plain" ? 2097152 : 20971520) ||
+            length > (mime == "text/plain" ? Protocol.TextLimit : Protocol.PngLimit) ||
             mime is not ("" or "text/plain" or "image/png")) throw new InvalidDataException("image_target_invalid");
         var revision = await (ClipboardAgent.Current ??
             throw new InvalidDataException("clipboard_unavailable")).Revision();
@@ -60,7 +60,7 @@ internal static class BrowserPasteInput
         if (transfer.Mime is not ("text/plain" or "image/png") ||
             input["mime"] is not null && input["mime"]!.GetValue<string>() != transfer.Mime)
             throw new InvalidDataException("image_chunk_invalid");
-        var total = transfer.Mime == "text/plain" ? 2097152 : 20971520;
+        var total = transfer.Mime == "text/plain" ? Protocol.TextLimit : Protocol.PngLimit;
         if (transfer.Length == 0 && transfer.Sequence == 0)
         {
             var declared = input["length"]?.GetValue<int>() ?? 0;

@@ -129,7 +129,7 @@ sealed class ClipboardAgent:Control
   if(Clipboard.ContainsFileDropList()){var paths=Protocol.Paths(JsonSerializer.SerializeToNode(Clipboard.GetFileDropList().Cast<string>().ToArray()));AssertApproved(paths);}
   else if(Clipboard.TryGetData<MemoryStream>("PNG",out var png)&&png is not null)Protocol.Png(png.ToArray());
   else if(Clipboard.ContainsImage()){using var picture=Clipboard.GetImage()??throw new InvalidDataException("clipboard_image_unavailable");if((long)picture.Width*picture.Height>40000000L)throw new InvalidDataException("image_limit");using var encoded=new MemoryStream();picture.Save(encoded,ImageFormat.Png);Protocol.Png(encoded.ToArray());}
-  else if(Clipboard.ContainsText()&&Protocol.Utf8.GetByteCount(Clipboard.GetText(TextDataFormat.UnicodeText))>2097152)throw new InvalidDataException("text_limit");
+  else if(Clipboard.ContainsText()&&Protocol.Utf8.GetByteCount(Clipboard.GetText(TextDataFormat.UnicodeText))>Protocol.TextLimit)throw new InvalidDataException("text_limit");
   // A sequence change during the checks means the validated content is no longer what will be
   // pasted.
   if(GetClipboardSequenceNumber()!=revision)throw new InvalidDataException("clipboard_selection_changed");
@@ -145,7 +145,7 @@ sealed class ClipboardAgent:Control
   observed=GetClipboardSequenceNumber();seeded=true;Publish(new JsonObject{["png"]=Convert.ToBase64String(png),["source"]="guest"});
   return new JsonObject{["revision"]=observed,["available"]=true};});
  internal Task<JsonObject> WriteBrowserText(uint expectedRevision,string text)=>GUI(()=>{
-  SessionGuard.Assert();if(Protocol.Utf8.GetByteCount(text)>2097152)throw new InvalidDataException("text_limit");
+  SessionGuard.Assert();if(Protocol.Utf8.GetByteCount(text)>Protocol.TextLimit)throw new InvalidDataException("text_limit");
   if(GetClipboardSequenceNumber()!=expectedRevision)throw new InvalidDataException("clipboard_selection_changed");
   // Empty text clears the clipboard instead of storing an empty string.
   if(text.Length==0)Clipboard.Clear();else Clipboard.SetText(text,TextDataFormat.UnicodeText);
@@ -206,7 +206,7 @@ sealed class ClipboardAgent:Control
     else{using var image=Clipboard.GetImage()??throw new InvalidDataException("clipboard_image_unavailable");if((long)image.Width*image.Height>40000000L)throw new InvalidDataException("image_limit");using var encoded=new MemoryStream();image.Save(encoded,ImageFormat.Png);bytes=encoded.ToArray();}
     Protocol.Png(bytes);payload=new(){["png"]=Convert.ToBase64String(bytes)};
    }
-   else{var text=Clipboard.ContainsText()?Clipboard.GetText(TextDataFormat.UnicodeText):"";if(Protocol.Utf8.GetByteCount(text)>2097152)throw new InvalidDataException("text_limit");payload=new(){["text"]=text};}
+   else{var text=Clipboard.ContainsText()?Clipboard.GetText(TextDataFormat.UnicodeText):"";if(Protocol.Utf8.GetByteCount(text)>Protocol.TextLimit)throw new InvalidDataException("text_limit");payload=new(){["text"]=text};}
    // A sequence change while reading drops the payload without updating observed, so the next Tick
    // reads the newer content.
    if(!SessionGuard.Available()||GetClipboardSequenceNumber()!=sequence)return;observed=sequence;payload["source"]="guest";Publish(payload);}
@@ -225,7 +225,7 @@ sealed class ClipboardAgent:Control
   // Files can be placed only if this agent approved them earlier.
   if(message["files"] is not null){var paths=Protocol.Paths(message["files"]);AssertApproved(paths);var list=new StringCollection();list.AddRange(paths);Clipboard.SetFileDropList(list);}
   else if(message["png"] is not null){var bytes=Convert.FromBase64String(message["png"]!.GetValue<string>());Protocol.Png(bytes);using var input=new MemoryStream(bytes);using var loaded=Image.FromStream(input,false,true);using var image=new Bitmap(loaded);var data=new DataObject();data.SetData("PNG",false,new MemoryStream(bytes));data.SetImage(image);Clipboard.SetDataObject(data,true);}
-  else{var text=message["text"]!.GetValue<string>();if(Protocol.Utf8.GetByteCount(text)>2097152)throw new InvalidDataException("text_limit");if(text.Length==0)Clipboard.Clear();else Clipboard.SetText(text,TextDataFormat.UnicodeText);}
+  else{var text=message["text"]!.GetValue<string>();if(Protocol.Utf8.GetByteCount(text)>Protocol.TextLimit)throw new InvalidDataException("text_limit");if(text.Length==0)Clipboard.Clear();else Clipboard.SetText(text,TextDataFormat.UnicodeText);}
   // The serial is sent back as an ack once the write is recorded.
   observed=GetClipboardSequenceNumber();seeded=true;Publish(new JsonObject{["ack"]=serial});return true;});
  /// <summary>
@@ -250,7 +250,7 @@ sealed class ClipboardAgent:Control
  /// most 31,457,280 bytes (30 MiB) only with exit code 0.
  /// </summary>
  async Task<JsonObject> Cache(string action,string id=""){var start=new ProcessStartInfo(helper){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};start.ArgumentList.Add("cache");start.ArgumentList.Add(JsonSerializer.Serialize(new{action,cache_id=id}))
-   ;using var child=Process.Start(start)??throw new IOException("clipboard_cache_unavailable");child.StandardInput.Close();_=child.StandardError.BaseStream.CopyToAsync(Stream.Null);using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(10));using var cancellation=deadline.Token.Register(()=>{try{child.Kill(true);}catch{}});var result=await Protocol.Read(child.StandardOutput.BaseStream,31457280,deadline.Token)??throw new IOException("clipboard_cache_failed");await child.WaitForExitAsync(deadline.Token);if(child.ExitCode!=0)throw new IOException("clipboard_cache_failed");return result;}
+   ;using var child=Process.Start(start)??throw new IOException("clipboard_cache_unavailable");child.StandardInput.Close();_=child.StandardError.BaseStream.CopyToAsync(Stream.Null);using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(10));using var cancellation=deadline.Token.Register(()=>{try{child.Kill(true);}catch{}});var result=await Protocol.Read(child.StandardOutput.BaseStream,Protocol.WireLimit,deadline.Token)??throw new IOException("clipboard_cache_failed");await child.WaitForExitAsync(deadline.Token);if(child.ExitCode!=0)throw new IOException("clipboard_cache_failed");return result;}
  /// <summary>
  /// On first use, merges the helper's existing entries as unpinned copies; TryAdd keeps entries
  /// already tracked. If listing fails copiesLoaded stays false and the next pass lists again.
@@ -289,7 +289,7 @@ sealed class ClipboardAgent:Control
    if(paths is not null)await JsonSerializer.SerializeAsync(child.StandardInput.BaseStream,paths,cancellationToken:token);
    child.StandardInput.Close();
    // One reply of at most 1,048,576 bytes carries the created paths and cache id.
-   var result=await Protocol.Read(child.StandardOutput.BaseStream,1048576,token)??throw new IOException("file_helper_failed");
+   var result=await Protocol.Read(child.StandardOutput.BaseStream,Protocol.PathLimit,token)??throw new IOException("file_helper_failed");
    created=Protocol.Paths(result["paths"]);await GUI(()=>{RememberCopy(result);return true;});
    await child.WaitForExitAsync(token);if(child.ExitCode!=0)throw new IOException("file_helper_failed");
    return created;
@@ -318,7 +318,7 @@ sealed class ClipboardAgent:Control
   try{
    // Remote frames are fed to the helper's stdin; closing it marks the end of input.
    await Protocol.ReceiveFrames(stream,child.StandardInput.BaseStream,token);child.StandardInput.Close();
-   var result=await Protocol.Read(child.StandardOutput.BaseStream,1048576,token)??throw new IOException("file_helper_failed");paths=Protocol.Paths(result["paths"]);await GUI(()=>{RememberCopy(result);return true;});
+   var result=await Protocol.Read(child.StandardOutput.BaseStream,Protocol.PathLimit,token)??throw new IOException("file_helper_failed");paths=Protocol.Paths(result["paths"]);await GUI(()=>{RememberCopy(result);return true;});
    await child.WaitForExitAsync(token);if(child.ExitCode!=0)throw new IOException("file_helper_failed");
    // Imported paths are approved only if session, epoch and subscriber are unchanged; otherwise
    // the catch retires the new copy.

@@ -646,7 +646,6 @@ internal static class GallebexGraphicsCapture
         // window changed.
         if (x < 0 || y < 0 || x + width > source.PixelWidth || y + height > source.PixelHeight)
             throw new InvalidDataException("desktop_target_changed");
-        const int limit = 20 * 1024 * 1024;
         using var output = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output);
         encoder.SetSoftwareBitmap(source);
@@ -655,14 +654,14 @@ internal static class GallebexGraphicsCapture
         encoder.BitmapTransform.Bounds = new() { X = (uint)x, Y = (uint)y, Width = (uint)width, Height = (uint)height };
         await encoder.FlushAsync();
         // Rejects both an empty PNG and one over 20 MiB before copying it into managed memory.
-        if (output.Size is > limit or 0)
+        if (output.Size is > Protocol.PngLimit or 0)
             throw new InvalidDataException("desktop_frame_limit");
         using var input = output.GetInputStreamAt(0);
         using var reader = new DataReader(input);
         var size = checked((uint)output.Size);
         if (await reader.LoadAsync(size) != size)
             throw new InvalidDataException("desktop_capture_buffer_invalid");
-        var bytes = new byte[(int)size];
+        var bytes = new byte[size];
         reader.ReadBytes(bytes);
         return bytes;
     }

@@ -128,7 +128,7 @@ internal static class Program
         var writer=Task.Run(async()=>{try{await foreach(var value in events.ReadAllAsync(channel.Token))await Protocol.Write(stream,value,channel.Token);}finally{channel.Cancel();}});
         // Incoming messages may be up to 30 MiB. A failed Apply is reported on the GUI thread and
         // the stream keeps running, until Read returns null at end of stream.
-        try{while(await Protocol.Read(stream,30*1024*1024,channel.Token)is {} value){try{await agent.Apply(value);}catch{await agent.GUI(()=>{agent.ReportError();return true;});}}}
+        try{while(await Protocol.Read(stream,Protocol.WireLimit,channel.Token)is {} value){try{await agent.Apply(value);}catch{await agent.GUI(()=>{agent.ReportError();return true;});}}}
         finally{channel.Cancel();await agent.Unsubscribe();try{await writer;}catch(OperationCanceledException){}}
     }
     private static JsonObject Status(ClipboardAgent agent,Guid vm,string sid)
