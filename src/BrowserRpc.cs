@@ -709,9 +709,7 @@ internal static class BrowserRpc
                     {
                         await Control(new JsonObject { ["operation"] = "input-reset" }, timeout.Token);
                     }
-                    var pointerFrame = browser!;
-                    var pointerAfter = await Control(new JsonObject { ["method"] = "GET", ["path"] = "/frame-proof" }, timeout.Token);
-                    BrowserWindowCapture.Transition(pointerFrame, pointerAfter);
+                    BrowserWindowCapture.Transition(browser!, await Control(new JsonObject { ["method"] = "GET", ["path"] = "/frame-proof" }, timeout.Token));
                     active = inputFrame["id"]?.GetValue<string>() ?? active;
                     return new JsonObject { ["ok"] = true, ["active"] = active };
                 }
@@ -725,7 +723,6 @@ internal static class BrowserRpc
                         pagePointerOwner = input;
                     }
                 }
-                inputFrame = null;
             }
             // Edit commands are checked against the focused tab. When the native edit succeeds,
             // the helper's input state is reset and copy or cut gets a clipboard receipt.
@@ -784,10 +781,10 @@ internal static class BrowserRpc
                     {
                         throw new InvalidDataException("browser_target_changed");
                     }
-                    var proactive = reply["native"]?.DeepClone()
+                    var nativeProof = reply["native"]?.DeepClone()
                         ?? await Control(new JsonObject { ["method"] = "GET", ["path"] = "/frame-proof" }, timeout.Token);
                     reply = (JsonObject)cachedPageFrame.DeepClone();
-                    reply["native"] = proactive;
+                    reply["native"] = nativeProof;
                 }
                 else
                 {

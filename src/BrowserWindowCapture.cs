@@ -25,7 +25,7 @@ internal static class BrowserWindowCapture
 {
     // Leases serialize session input; Close resets every lease still open.
     internal static NativeInputCoordinator.Lease OpenLease()
-    {var l=NativeGuestInput.OpenLease();lock(browserLeases)browserLeases.Add(l);return l;}
+    {var lease=NativeGuestInput.OpenLease();lock(browserLeases)browserLeases.Add(lease);return lease;}
     /// <summary>
     /// Removes the lease from the tracked set before closing it, so Close never resets a lease that
     /// is already closed.
@@ -304,18 +304,18 @@ internal static class BrowserWindowCapture
         }
         // Both a cached pin and a freshly found one are validated once more before they are
         // measured.
-        Pin current2=pinned;Validate(current2);
-        if(!GetWindowRect(current2.Window,out Rect frame))throw new InvalidDataException("browser_target_changed");
-        Rectangle client=Client(current2.Window);
-        Rectangle surface=RendererSurface(current2.Window,client);
+        Validate(pinned);
+        if(!GetWindowRect(pinned.Window,out Rect frame))throw new InvalidDataException("browser_target_changed");
+        Rectangle client=Client(pinned.Window);
+        Rectangle surface=RendererSurface(pinned.Window,client);
         List<Popup> popups=[];
         // Popups are other top-level windows of the same process whose root owner (GetAncestor
         // flag 3) is the pinned window. Each must be visible, not minimized and have a non-empty
         // client area of at most 40,000,000 pixels. They are kept in enumeration order, which
         // Decorate reverses.
         EnumWindows((childWindow,_)=>{
-            if(childWindow!=current2.Window&&GetWindowThreadProcessId(childWindow,out uint processID)!=0&&processID==(uint)current2.Process.Id&&
-                GetAncestor(childWindow,3)==current2.Window&&IsWindowVisible(childWindow)&&!IsIconic(childWindow)&&
+            if(childWindow!=pinned.Window&&GetWindowThreadProcessId(childWindow,out uint processID)!=0&&processID==(uint)pinned.Process.Id&&
+                GetAncestor(childWindow,3)==pinned.Window&&IsWindowVisible(childWindow)&&!IsIconic(childWindow)&&
                 GetWindowRect(childWindow,out Rect bounds))
             {
                 Rectangle popupClient=Client(childWindow);
@@ -323,17 +323,17 @@ internal static class BrowserWindowCapture
                     popups.Add(new(childWindow,bounds.Box,popupClient));
             }
             return true;},IntPtr.Zero);
-        uint threadID=GetWindowThreadProcessId(current2.Window,out _);
+        uint threadID=GetWindowThreadProcessId(pinned.Window,out _);
         GuiThread info=new(){Size=(uint)Marshal.SizeOf<GuiThread>()};
         // Focus is ambiguous when the browser thread's focused window lies inside the pinned
         // window but is not the render widget, and the proof does not say the document is focused.
-        bool ambiguousFocus=GetGUIThreadInfo(threadID,ref info)&&info.Focus!=IntPtr.Zero&&GetAncestor(info.Focus,2)==current2.Window&&
+        bool ambiguousFocus=GetGUIThreadInfo(threadID,ref info)&&info.Focus!=IntPtr.Zero&&GetAncestor(info.Focus,2)==pinned.Window&&
             proof["documentFocused"]?.GetValue<bool>()!=true&&Class(info.Focus)!="Chrome_RenderWidgetHostHWND";
         bool inline=popups.Count>0||ambiguousFocus;
         string target=proof["target"]?.GetValue<string>()??"";
         // Include the Blink document, public target, and popup layout so Node
         // cannot replay an inline menu crop onto replaced or moved content.
-        JsonArray revisionInput=[target,proof["document"]?.GetValue<string>()??"",windowID,current2.Window.ToInt64(),
+        JsonArray revisionInput=[target,proof["document"]?.GetValue<string>()??"",windowID,pinned.Window.ToInt64(),
             frame.Left,frame.Top,frame.Right,frame.Bottom,surface.X,surface.Y,surface.Width,surface.Height,inline,ambiguousFocus,
             new JsonArray([.. popups.Select(p=>(JsonNode?)new JsonArray(p.Window.ToInt64(),p.Bounds.X,p.Bounds.Y,p.Bounds.Width,p.Bounds.Height))])];
         // The JSON text is hashed with SHA-256 and cut to 32 lowercase hex characters. Any change
@@ -342,7 +342,7 @@ internal static class BrowserWindowCapture
         string revisionSource=revisionInput.ToJsonString();string revision=Convert.ToHexString(SHA256.HashData(Protocol.Utf8.GetBytes(revisionSource))).ToLowerInvariant()[..32];
         // ID, X, Y, Width and Height are taken straight from the proof, defaulting to empty or 0
         // when absent.
-        return new(current2,frame.Box,client,surface,[.. popups],inline,ambiguousFocus,target,proof["document"]?.GetValue<string>()??"",
+        return new(pinned,frame.Box,client,surface,[.. popups],inline,ambiguousFocus,target,proof["document"]?.GetValue<string>()??"",
             proof["id"]?.GetValue<string>()??"",revision,proof["x"]?.GetValue<int>()??0,proof["y"]?.GetValue<int>()??0,
             proof["width"]?.GetValue<int>()??0,proof["height"]?.GetValue<int>()??0);
         }}finally{if(previousDpi!=IntPtr.Zero)SetThreadDpiAwarenessContext(previousDpi);}
@@ -408,8 +408,7 @@ internal static class BrowserWindowCapture
             }
             // After every capture a fresh proof is fetched and resolved. A different token means
             // the layout changed during capture, and throwing discards the overlays.
-            Process node2=node;JsonObject proof2=await currentProof.Invoke();
-            if(Resolve(node2,proof2).Token!=resolved.Token)throw new InvalidDataException("browser_target_changed");
+            if(Resolve(node,await currentProof()).Token!=resolved.Token)throw new InvalidDataException("browser_target_changed");
             }finally{Captures.Release();}
         }
         // Shared state is updated only after all checks pass, so a throw leaves the previous last
@@ -433,7 +432,7 @@ internal static class BrowserWindowCapture
             byte[] content=JsonSerializer.SerializeToUtf8Bytes(frame);
             // A body over 30 MiB throws before lastFrame and lastSequence change, so the previous
             // frame stays the reference.
-            if(content.Length>30*1024*1024)throw new InvalidDataException("browser_frame_limit");
+            if(content.Length>Protocol.WireLimit)throw new InvalidDataException("browser_frame_limit");
             lastSequence=Convert.ToHexString(SHA256.HashData(content));
             lastFrame=(JsonObject)frame.DeepClone();
         }
@@ -460,7 +459,7 @@ internal static class BrowserWindowCapture
             throw new InvalidDataException("browser_frame_limit");
         using Bitmap cropped=new(width,height,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using(Graphics graphics=Graphics.FromImage(cropped)){graphics.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;graphics.DrawImage(source,new Rectangle(0,0,width,height),region,GraphicsUnit.Pixel);}
-        using MemoryStream png=new();cropped.Save(png,System.Drawing.Imaging.ImageFormat.Png);if(png.Length>20971520)throw new InvalidDataException("browser_frame_limit");
+        using MemoryStream png=new();cropped.Save(png,System.Drawing.Imaging.ImageFormat.Png);if(png.Length>Protocol.PngLimit)throw new InvalidDataException("browser_frame_limit");
         // The encoded PNG is capped at 20 MiB before base64 makes it about a third larger.
         JsonObject image=new(){["png"]=Convert.ToBase64String(png.ToArray()),["x"]=x,["y"]=y,["width"]=width,["height"]=height};
         // The cache keeps its own copy, so edits to the returned object do not show up in later

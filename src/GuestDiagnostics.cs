@@ -119,19 +119,19 @@ Stream stream, CancellationToken token, Func<bool> available) {
 			// Reversed so the oldest file comes first and the queue ends with the newest lines.
 			foreach (string file in Files(path).Reverse()) {
 				if (new FileInfo(file).Length > FileBytes + 4096) continue;
-				foreach (string source in File.ReadLines(file, Protocol.Utf8)) {
-					if (source.Length > 4096) continue;
+				foreach (string entry in File.ReadLines(file, Protocol.Utf8)) {
+					if (entry.Length > 4096) continue;
 					try {
-						using JsonDocument document = JsonDocument.Parse(source);
+						using JsonDocument document = JsonDocument.Parse(entry);
 						JsonElement root = document.RootElement;
-						string sourceName = root.GetProperty("source").GetString() ?? "";
+						string source = root.GetProperty("source").GetString() ?? "";
 						string reason = root.GetProperty("reason").GetString() ?? "";
 						DateTime occurred = root.GetProperty("time").GetDateTime();
 						// Each line is checked again and re-serialized, so only the three known
 						// fields reach the caller; malformed or stale lines are skipped.
-						if (!Code.IsMatch(sourceName) || !Code.IsMatch(reason)
+						if (!Code.IsMatch(source) || !Code.IsMatch(reason)
 							|| occurred < DateTime.UtcNow.AddDays(-14)) continue;
-						string line = JsonSerializer.Serialize(new { time = occurred, source = sourceName, reason }) + "\n";
+						string line = JsonSerializer.Serialize(new { time = occurred, source, reason }) + "\n";
 						output.Enqueue(line);
 						bytes += Protocol.Utf8.GetByteCount(line);
 						while (output.Count > 150 || bytes > 49152) bytes -= Protocol.Utf8.GetByteCount(output.Dequeue());

@@ -98,20 +98,20 @@ internal static class WindowsComponentStatus
             ["ready"]=session&&registered.Contains(name),["reason"]=session?"":"requires_gui_login"};
         // The browser reason is checked in order: session first, then components, then network. A
         // missing registration alone leaves an empty reason.
-        bool bi=Flag("installed"),br=session&&registered.Contains("browser")&&bi&&Flag("network_configured");
+        bool browserInstalled=Flag("installed"),browserReady=session&&registered.Contains("browser")&&browserInstalled&&Flag("network_configured");
         components["browser"]=new JsonObject{
-            ["registered"]=registered.Contains("browser"),["installed"]=bi,
-            ["ready"]=br,["reason"]=br?"":!session?"requires_gui_login":!bi?"browser_components_missing":!Flag("network_configured")?"browser_network_unavailable":""};
+            ["registered"]=registered.Contains("browser"),["installed"]=browserInstalled,
+            ["ready"]=browserReady,["reason"]=browserReady?"":!session?"requires_gui_login":!browserInstalled?"browser_components_missing":!Flag("network_configured")?"browser_network_unavailable":""};
         // Editor readiness depends on browser readiness, and its registered value comes from the
         // browser capability.
-        bool ei=Flag("editor_installed"),er=br&&ei;
+        bool editorInstalled=Flag("editor_installed"),editorReady=browserReady&&editorInstalled;
         components["editor"]=new JsonObject{
-            ["registered"]=registered.Contains("browser"),["installed"]=ei,
-            ["ready"]=er,["reason"]=!ei?"editor_components_missing":!br?"browser_unavailable":""};
-        bool pi=Flag("phone_installed"),pr=session&&registered.Contains("browser")&&pi&&Flag("phone_network_configured");
+            ["registered"]=registered.Contains("browser"),["installed"]=editorInstalled,
+            ["ready"]=editorReady,["reason"]=!editorInstalled?"editor_components_missing":!browserReady?"browser_unavailable":""};
+        bool phoneInstalled=Flag("phone_installed"),phoneReady=session&&registered.Contains("browser")&&phoneInstalled&&Flag("phone_network_configured");
         components["phone-browser"]=new JsonObject{
-            ["supported"]=true,["registered"]=registered.Contains("browser"),["installed"]=pi,
-            ["ready"]=pr,["reason"]=!session?"requires_gui_login":!pi?"phone_browser_components_missing":
+            ["supported"]=true,["registered"]=registered.Contains("browser"),["installed"]=phoneInstalled,
+            ["ready"]=phoneReady,["reason"]=!session?"requires_gui_login":!phoneInstalled?"phone_browser_components_missing":
                 !Flag("phone_network_configured")?"browser_network_unavailable":
                 !registered.Contains("browser")?"component_restart_required":""};
         // These copies are made after the loop, so they carry the final desktop entry with all of

@@ -150,10 +150,10 @@ static class ProjectRpc
         var mountpoint=Path.Combine(parent,id);if(Path.Exists(mountpoint))throw new InvalidDataException("project_mount_path_exists");
         var executable=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),@"SSHFS-Win\bin","sshfs-win.exe");
         if(!File.Exists(executable))throw new InvalidDataException("project_tools_missing");
-        var info2=new ProcessStartInfo(executable){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
-        foreach(var arg in new[]{"cmd",":/",CygwinPath(mountpoint),"-f","-o","slave,uid=-1,gid=-1,cache=no,nodev,nosuid"})info2.ArgumentList.Add(arg);
+        var startInfo=new ProcessStartInfo(executable){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
+        foreach(var arg in new[]{"cmd",":/",CygwinPath(mountpoint),"-f","-o","slave,uid=-1,gid=-1,cache=no,nodev,nosuid"})startInfo.ArgumentList.Add(arg);
         // lifetime is linked to the request token, so cancelling either one ends the session.
-        using var child=new Process{StartInfo=info2};using var lifetime=CancellationTokenSource.CreateLinkedTokenSource(token);
+        using var child=new Process{StartInfo=startInfo};using var lifetime=CancellationTokenSource.CreateLinkedTokenSource(token);
         var mount=new Mount(grant,mountpoint,child,lifetime);
         // TryAdd can still fail if a concurrent request registered the same id after the earlier
         // lookup.

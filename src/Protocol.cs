@@ -75,8 +75,8 @@ static class Protocol
     {
         // Requires the PNG signature, IHDR as the first chunk type at offset 12, and at least 33
         // bytes, which is the signature plus a complete IHDR chunk.
-        ReadOnlySpan<byte> sig=[137,80,78,71,13,10,26,10];
-        if(data.Length<33||data.Length>PngLimit||!data.AsSpan(0,8).SequenceEqual(sig)||!data.AsSpan(12,4).SequenceEqual("IHDR"u8))throw new InvalidDataException("image_invalid");
+        ReadOnlySpan<byte> signature=[137,80,78,71,13,10,26,10];
+        if(data.Length<33||data.Length>PngLimit||!data.AsSpan(0,8).SequenceEqual(signature)||!data.AsSpan(12,4).SequenceEqual("IHDR"u8))throw new InvalidDataException("image_invalid");
         var width=BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(16,4));var height=BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(20,4));
         // The product is computed as ulong so it cannot overflow: 8000×5000 = 40,000,000 passes,
         // while 8001×5000 fails.
@@ -135,8 +135,8 @@ sealed class HyperVEndPoint(Guid vm,Guid service):EndPoint
     public override AddressFamily AddressFamily=>(AddressFamily)34;
     public override SocketAddress Serialize()
     {
-        var result=new SocketAddress(AddressFamily,36);var g=VM.ToByteArray().Concat(Service.ToByteArray()).ToArray();
-        for(int i=0;i<g.Length;i++)result[i+4]=g[i];return result;
+        var result=new SocketAddress(AddressFamily,36);var guids=VM.ToByteArray().Concat(Service.ToByteArray()).ToArray();
+        for(int i=0;i<guids.Length;i++)result[i+4]=guids[i];return result;
     }
     public override EndPoint Create(SocketAddress address)
     {

@@ -98,25 +98,25 @@ internal static class SelfTest
                 && endpoint.Serialize().Size == 36);
             // Changing the role, the VM id or the SID must each change the proof, and a malformed
             // string must never compare equal.
-            var transcript = RandomNumberGenerator.GetBytes(32);
+            var secret = RandomNumberGenerator.GetBytes(32);
             var sid = "S-1-5-21-1-2-3-1001";
-            var proof = Protocol.Proof(transcript, "server", "nonce", vm, sid, "session");
+            var proof = Protocol.Proof(secret, "server", "nonce", vm, sid, "session");
             Assert(Protocol.EqualProof(proof, proof));
             Assert(!Protocol.EqualProof(proof, "invalid"));
             Assert(!Protocol.EqualProof(proof, Protocol.Proof(
-                transcript, "client", "nonce", vm, sid, "session")));
+                secret, "client", "nonce", vm, sid, "session")));
             Assert(!Protocol.EqualProof(proof, Protocol.Proof(
-                transcript, "server", "nonce", Guid.NewGuid(), sid, "session")));
+                secret, "server", "nonce", Guid.NewGuid(), sid, "session")));
             Assert(!Protocol.EqualProof(proof, Protocol.Proof(
-                transcript, "server", "nonce", vm, sid + "2", "session")));
+                secret, "server", "nonce", vm, sid + "2", "session")));
             var paths = new JsonArray("C:\\test\\中文😀.txt");
             // Trailing arguments bind the operation name and path list into the proof, so swapping
             // either invalidates it.
-            var argBound = Protocol.Proof(transcript, "client", "nonce", vm, sid, "session",
+            var argBound = Protocol.Proof(secret, "client", "nonce", vm, sid, "session",
                 "export", paths);
-            Assert(!Protocol.EqualProof(argBound, Protocol.Proof(transcript, "client", "nonce",
+            Assert(!Protocol.EqualProof(argBound, Protocol.Proof(secret, "client", "nonce",
                 vm, sid, "session", "import", paths)));
-            Assert(!Protocol.EqualProof(argBound, Protocol.Proof(transcript, "client", "nonce",
+            Assert(!Protocol.EqualProof(argBound, Protocol.Proof(secret, "client", "nonce",
                 vm, sid, "session", "export", new JsonArray("C:\\other.txt"))));
             // Empty lists and relative paths are refused; an absolute path with non-ASCII
             // characters is accepted.
@@ -229,7 +229,7 @@ internal static class SelfTest
             frameRequest["target"] = "resized-native-window";
             Assert(BrowserWindowCapture.FrameReply(frameRequest,
                 visualChange["sequence"]!.GetValue<string>())["unchanged"] == null);
-            CryptographicOperations.ZeroMemory(transcript);
+            CryptographicOperations.ZeroMemory(secret);
         }
         finally { testSocket.Dispose(); }
     }

@@ -50,9 +50,8 @@ static class WindowsSystemSettings
             "Cage Guest Bridge",
             vm.ToString("D"),
             "guest-config.json");
-        var protectedConfig = ProtectedConfig(configPath);
         // Keeps the exact original bytes so the failure path can restore them byte for byte.
-        var previous = protectedConfig;
+        var previous = ProtectedConfig(configPath);
         var config = System.Text.Json.Nodes.JsonNode.Parse(previous)
             as JsonObject ?? throw new InvalidDataException("settings_config_invalid");
         if (config["network_mode"]?.GetValue<string>() != "packet")
