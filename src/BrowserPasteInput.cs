@@ -75,7 +75,7 @@ internal static class BrowserPasteInput
         // 87384 base64 characters is the most that decodes to 65536 bytes: ceil(65536 / 3) = 21846
         // groups of four characters.
         if (chunk.Length > 87384 || chunk.Any(char.IsWhiteSpace)) throw new InvalidDataException("image_chunk_invalid");
-        var bytes = System.Convert.FromBase64String(chunk);
+        var bytes = Convert.FromBase64String(chunk);
         // The running total can never pass the declared length, so Finish only needs an equality
         // check.
         if (bytes.Length is < 1 or > 65536 || transfer.Bytes.Length + bytes.Length > transfer.Length)

@@ -9,7 +9,11 @@
  * lease holding the page pointer. Close resets that state when the helper dies, times out
  * mid-reply or the process exits.
  */
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json.Nodes;
 namespace Cage.GuestClipboard;
 
@@ -25,7 +29,7 @@ internal static class BrowserRpc
     /// The running helper process, or null before the first start and after Close, which swaps it
     /// out atomically.
     /// </summary>
-    private static System.Diagnostics.Process? browser;
+    private static Process? browser;
     /// <summary>
     /// Process job wrapper created right after launch. If it cannot be created the helper is closed
     /// at once. Close disposes it.
@@ -34,7 +38,7 @@ internal static class BrowserRpc
     /// <summary>
     /// Read-ahead wrapper over the helper's stdout. Control reads every reply from it.
     /// </summary>
-    private static System.IO.Stream? replies;
+    private static Stream? replies;
     /// <summary>
     /// Background task that drains the helper's stderr so diagnostics never block the process.
     /// Close observes it only if it has already finished.
@@ -70,17 +74,17 @@ internal static class BrowserRpc
     /// Maps a tab id to the editor connection opened for it. AssertEditorTab uses it to refuse a
     /// tab whose project grant now resolves to a different folder or to none.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, WindowsEditorServer.Connection> EditorTabs = new System.Collections.Concurrent.ConcurrentDictionary<string, WindowsEditorServer.Connection>(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, WindowsEditorServer.Connection> EditorTabs = new ConcurrentDictionary<string, WindowsEditorServer.Connection>(StringComparer.Ordinal);
     /// <summary>
     /// Maps an editor connection id to its connection. RevokeNode searches it for the connections
     /// that belong to a revoked project and grant.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, WindowsEditorServer.Connection> EditorConnections = new System.Collections.Concurrent.ConcurrentDictionary<string, WindowsEditorServer.Connection>(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, WindowsEditorServer.Connection> EditorConnections = new ConcurrentDictionary<string, WindowsEditorServer.Connection>(StringComparer.Ordinal);
     /// <summary>
     /// Maps a copy-context id to the clipboard revision observed when the context was registered.
     /// Clipboard events look up their context here to build a receipt.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, uint> CopyRevisions = new System.Collections.Concurrent.ConcurrentDictionary<string, uint>(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, uint> CopyRevisions = new ConcurrentDictionary<string, uint>(StringComparer.Ordinal);
     /// <summary>
     /// Lease of the connection whose pointer button press went to page content rather than being
     /// handled natively. While it is set, pointer input from any other lease is rejected as a
@@ -159,7 +163,7 @@ internal static class BrowserRpc
     /// The module initializer runs once when the assembly is loaded, so the route extensions and
     /// hooks below are in place before any request can reach Run.
     /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
+    [ModuleInitializer]
     internal static void Register()
     {
         // Phone-browser paths pass Validate here, but Exchange hands them to WindowsPhoneBrowser
@@ -190,7 +194,7 @@ internal static class BrowserRpc
     /// </summary>
     internal static void RegisterPacketReadiness(Func<bool> verifier)
     {
-        if (System.Threading.Interlocked.CompareExchange(ref packetReadiness, verifier, null) != null)
+        if (Interlocked.CompareExchange(ref packetReadiness, verifier, null) != null)
         {
             throw new InvalidOperationException("packet_verifier_already_registered");
         }
@@ -232,7 +236,7 @@ internal static class BrowserRpc
             // The owner must be one of the well-known SIDs S-1-5-18 (LocalSystem) or S-1-5-32-544
             // (BUILTIN\Administrators).
             var acl = marker.GetAccessControl();
-            var owner = acl.GetOwner(typeof(System.Security.Principal.SecurityIdentifier))?.Value;
+            var owner = acl.GetOwner(typeof(SecurityIdentifier))?.Value;
             if (owner is not ("S-1-5-18" or "S-1-5-32-544"))
             {
                 return false;
@@ -241,16 +245,16 @@ internal static class BrowserRpc
             // create/write data (CreateFiles shares its bit with WriteData), append, attribute
             // writes, delete, permission changes or ownership to any other identity fails the
             // check. Deny rules are ignored.
-            foreach (System.Security.AccessControl.FileSystemAccessRule rule in acl.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier)))
+            foreach (FileSystemAccessRule rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
-                if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow
-                    && (rule.FileSystemRights & (System.Security.AccessControl.FileSystemRights.CreateFiles
-                        | System.Security.AccessControl.FileSystemRights.AppendData
-                        | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes
-                        | System.Security.AccessControl.FileSystemRights.WriteAttributes
-                        | System.Security.AccessControl.FileSystemRights.Delete
-                        | System.Security.AccessControl.FileSystemRights.ChangePermissions
-                        | System.Security.AccessControl.FileSystemRights.TakeOwnership)) != 0)
+                if (rule.AccessControlType == AccessControlType.Allow
+                    && (rule.FileSystemRights & (FileSystemRights.CreateFiles
+                        | FileSystemRights.AppendData
+                        | FileSystemRights.WriteExtendedAttributes
+                        | FileSystemRights.WriteAttributes
+                        | FileSystemRights.Delete
+                        | FileSystemRights.ChangePermissions
+                        | FileSystemRights.TakeOwnership)) != 0)
                 {
                     var identity = rule.IdentityReference.Value;
                     if (identity is not ("S-1-5-18" or "S-1-5-32-544"))
@@ -269,7 +273,7 @@ internal static class BrowserRpc
                 return false;
             }
             using var reader = new StreamReader(stream);
-            var value = System.Text.Json.Nodes.JsonNode.Parse(reader.ReadToEnd()) as System.Text.Json.Nodes.JsonObject;
+            var value = JsonNode.Parse(reader.ReadToEnd()) as JsonObject;
             // A missing updated_at becomes 0, which makes the age enormous and fails the freshness
             // window below.
             var updated = value?["updated_at"]?.GetValue<long>() ?? 0;

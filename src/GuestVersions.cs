@@ -8,6 +8,9 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 namespace Cage.GuestClipboard;
@@ -46,7 +49,7 @@ Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86
 					// A hash mismatch skips the tool, so only files that match the receipt are
 					// executed, and the file is closed before it runs.
 					using (FileStream file = File.OpenRead(executable)) {
-						if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(file))
+						if (!Convert.ToHexString(SHA256.HashData(file))
 								.Equals(expected, StringComparison.OrdinalIgnoreCase)) continue;
 					}
 					// git_bash points at a shell two folders deep, so C:\Git\bin\bash.exe maps to
@@ -56,7 +59,7 @@ Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86
 						string git = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(executable)!)!, "cmd", "git.exe");
 						if (!File.Exists(git)) continue;
 						using (FileStream file = File.OpenRead(git)) {
-							if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(file))
+							if (!Convert.ToHexString(SHA256.HashData(file))
 									.Equals(receipt["git_sha256"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase)) continue;
 						}
 						tools["git"] = await Version(git, token);
@@ -97,7 +100,7 @@ as JsonObject;
 					// A differing or absent expected hash counts as missing. The list stops
 					// growing at 20 entries, but any mismatch still makes the count nonzero, so
 					// installed stays accurate.
-					if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream))
+					if (!Convert.ToHexString(SHA256.HashData(stream))
 							.Equals(item["installed_sha256"]?.GetValue<string>(), StringComparison.OrdinalIgnoreCase)
 						&& missing.Count < 20) missing.Add(target);
 				} catch (IOException) {
@@ -128,22 +131,22 @@ as JsonObject;
 		// The well-known SIDs of LocalSystem and the built-in Administrators group; one of them
 		// must own the file, and inheritance must be turned off.
 		HashSet<string> trustedOwners = new() { "S-1-5-18", "S-1-5-32-544" };
-		string? owner = security.GetOwner(typeof(System.Security.Principal.SecurityIdentifier))?.Value;
+		string? owner = security.GetOwner(typeof(SecurityIdentifier))?.Value;
 		if (!security.AreAccessRulesProtected || owner == null || !trustedOwners.Contains(owner))
 			throw new InvalidDataException("component_permissions_invalid");
-		const System.Security.AccessControl.FileSystemRights guestReadable =
-			System.Security.AccessControl.FileSystemRights.ListDirectory
-			| System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes
-			| System.Security.AccessControl.FileSystemRights.ExecuteFile
-			| System.Security.AccessControl.FileSystemRights.ReadAttributes
-			| System.Security.AccessControl.FileSystemRights.ReadPermissions
-			| System.Security.AccessControl.FileSystemRights.Synchronize;
+		const FileSystemRights guestReadable =
+			FileSystemRights.ListDirectory
+			| FileSystemRights.ReadExtendedAttributes
+			| FileSystemRights.ExecuteFile
+			| FileSystemRights.ReadAttributes
+			| FileSystemRights.ReadPermissions
+			| FileSystemRights.Synchronize;
 		foreach (var rule in security.GetAccessRules(true, true,
-				typeof(System.Security.Principal.SecurityIdentifier)).Cast<System.Security.AccessControl.FileSystemAccessRule>()) {
+				typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>()) {
 			// Every allow rule must belong to a trusted SID, or to GuestContext.SID with only the
 			// read-style rights above, so a guest rule that adds WriteData fails; deny rules are
 			// not checked.
-			if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow
+			if (rule.AccessControlType == AccessControlType.Allow
 					&& !trustedOwners.Contains(rule.IdentityReference.Value)
 					&& (rule.IdentityReference.Value != GuestContext.SID
 						|| (rule.FileSystemRights & ~guestReadable) != 0))

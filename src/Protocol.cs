@@ -11,7 +11,9 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 namespace Cage.GuestClipboard;
 
 static class Protocol
@@ -153,20 +155,20 @@ sealed class HyperVEndPoint(Guid vm,Guid service):EndPoint
 /// </summary>
 sealed class WindowsProfile
 {
-    [System.Text.Json.Serialization.JsonPropertyName("version")]public int Version{get;set;}
-    [System.Text.Json.Serialization.JsonPropertyName("vm_id")]public Guid VM{get;set;}
-    [System.Text.Json.Serialization.JsonPropertyName("gui_user")]public string User{get;set;}
-    [System.Text.Json.Serialization.JsonPropertyName("gui_user_sid")]public string SID{get;set;}="";
-    [System.Text.Json.Serialization.JsonPropertyName("instance_directory")]public string Directory{get;set;}="";
-    [System.Text.Json.Serialization.JsonPropertyName("relay_executable")]public string Executable{get;set;}="";
-    [System.Text.Json.Serialization.JsonPropertyName("pairing_file")]public string Pairing{get;set;}="";
-    [System.Text.Json.Serialization.JsonPropertyName("network_pairing_file")]public string? NetworkPairing{get;set;}
+    [JsonPropertyName("version")]public int Version{get;set;}
+    [JsonPropertyName("vm_id")]public Guid VM{get;set;}
+    [JsonPropertyName("gui_user")]public string User{get;set;}
+    [JsonPropertyName("gui_user_sid")]public string SID{get;set;}="";
+    [JsonPropertyName("instance_directory")]public string Directory{get;set;}="";
+    [JsonPropertyName("relay_executable")]public string Executable{get;set;}="";
+    [JsonPropertyName("pairing_file")]public string Pairing{get;set;}="";
+    [JsonPropertyName("network_pairing_file")]public string? NetworkPairing{get;set;}
     internal static WindowsProfile Load(string file)
     {
         // Pairing.PrivateFile is applied to the file before it is read.
         PairingPrivate(file);
-        var options=new System.Text.Json.JsonSerializerOptions{UnmappedMemberHandling=System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow};
-        var profile=System.Text.Json.JsonSerializer.Deserialize<WindowsProfile>(File.ReadAllBytes(file),options)??throw new InvalidDataException();
+        var options=new JsonSerializerOptions{UnmappedMemberHandling=JsonUnmappedMemberHandling.Disallow};
+        var profile=JsonSerializer.Deserialize<WindowsProfile>(File.ReadAllBytes(file),options)??throw new InvalidDataException();
         if(profile.Version!=1||profile.VM==Guid.Empty||!profile.SID.StartsWith("S-1-5-21-",StringComparison.Ordinal)
             ||new[]{profile.Directory,profile.Executable,profile.Pairing}.Any(path=>!Path.IsPathFullyQualified(path)||path.IndexOfAny(['\0','\r','\n'])>=0))throw new InvalidDataException("profile_invalid");
         // The network pairing path is optional, and the same path checks apply only when it is

@@ -202,8 +202,7 @@ internal static class WindowsEditorServer
             editor.Errors = Drain(process.StandardError, url);
             // Startup is abandoned after 20 seconds or on caller cancellation; WaitAsync then
             // throws and the catch below disposes the editor.
-            using var timeout = System.Threading.CancellationTokenSource
-                .CreateLinkedTokenSource(token);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
             var endpointText = await url.Task.WaitAsync(timeout.Token);
             var endpoint = new Uri(endpointText);

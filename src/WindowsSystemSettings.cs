@@ -52,7 +52,7 @@ static class WindowsSystemSettings
             "guest-config.json");
         // Keeps the exact original bytes so the failure path can restore them byte for byte.
         var previous = ProtectedConfig(configPath);
-        var config = System.Text.Json.Nodes.JsonNode.Parse(previous)
+        var config = JsonNode.Parse(previous)
             as JsonObject ?? throw new InvalidDataException("settings_config_invalid");
         if (config["network_mode"]?.GetValue<string>() != "packet")
         {
