@@ -194,12 +194,12 @@ sealed class ClipboardAgent:Control
  /// fresh copies are retired.
  /// </summary>
  async void ReadSelection(uint sequence){
-  var capturedSubscriber=subscriber;long capturedSession=SessionEpoch;
+  var capturedSubscriber=subscriber;long capturedEpoch=SessionEpoch;
   try{SessionGuard.Assert();JsonObject payload;
    // Original paths are approved before copying; the copies are approved only once they will be
    // published.
    if(Clipboard.ContainsFileDropList()){var selected=Clipboard.GetFileDropList().Cast<string>().ToArray();Protocol.Paths(JsonSerializer.SerializeToNode(selected));Approve(selected);using var copying=new CancellationTokenSource(TimeSpan.FromMinutes(30));selectionCopy=copying;string[] copied;try{copied=await FilePaths("copy",selected,copying.Token);}finally{if(ReferenceEquals(selectionCopy,copying))selectionCopy=null;}
-    if(!SessionGuard.Available()||GetClipboardSequenceNumber()!=sequence||!ReferenceEquals(subscriber,capturedSubscriber)||SessionEpoch!=capturedSession||!seeded){RetireCopies(copied);return;}Approve(copied);payload=new(){["files"]=JsonSerializer.SerializeToNode(copied)};}
+    if(!SessionGuard.Available()||GetClipboardSequenceNumber()!=sequence||!ReferenceEquals(subscriber,capturedSubscriber)||SessionEpoch!=capturedEpoch||!seeded){RetireCopies(copied);return;}Approve(copied);payload=new(){["files"]=JsonSerializer.SerializeToNode(copied)};}
    else if(Clipboard.ContainsData("PNG")||Clipboard.ContainsImage()){
     // Raw PNG data is preferred; other images are re-encoded to PNG after the pixel check.
     byte[] bytes;if(Clipboard.TryGetData<MemoryStream>("PNG",out var png)&&png is not null)bytes=png.ToArray();
@@ -313,7 +313,7 @@ sealed class ClipboardAgent:Control
  internal async Task Import(Stream stream,CancellationToken token){
   // Subscriber and epoch are captured before the upload so the result can be refused if either
   // changes during it.
-  var capturedSubscriber=await GUI(()=>subscriber);var capturedSession=SessionEpoch;using var child=StartHelper("import");
+  var capturedSubscriber=await GUI(()=>subscriber);var capturedEpoch=SessionEpoch;using var child=StartHelper("import");
   using var cancellation=token.Register(()=>{try{child.Kill(true);}catch{}});string[]? paths=null;
   try{
    // Remote frames are fed to the helper's stdin; closing it marks the end of input.
@@ -322,7 +322,7 @@ sealed class ClipboardAgent:Control
    await child.WaitForExitAsync(token);if(child.ExitCode!=0)throw new IOException("file_helper_failed");
    // Imported paths are approved only if session, epoch and subscriber are unchanged; otherwise
    // the catch retires the new copy.
-   await GUI(()=>{SessionGuard.Assert();if(SessionEpoch!=capturedSession||(capturedSubscriber is not null&&!ReferenceEquals(subscriber,capturedSubscriber)))throw new IOException("clipboard_session_changed");Approve(paths);return true;});
+   await GUI(()=>{SessionGuard.Assert();if(SessionEpoch!=capturedEpoch||(capturedSubscriber is not null&&!ReferenceEquals(subscriber,capturedSubscriber)))throw new IOException("clipboard_session_changed");Approve(paths);return true;});
    await Protocol.Write(stream,new JsonObject{["paths"]=JsonSerializer.SerializeToNode(paths)},token);
   }
   catch{

@@ -146,7 +146,8 @@ sealed class HyperVEndPoint(Guid vm,Guid service):EndPoint
         var vm=new byte[16];var service=new byte[16];for(int i=0;i<16;i++){vm[i]=address[i+4];service[i]=address[i+20];}
         return new HyperVEndPoint(new(vm),new(service));
     }
-    internal static Socket Socket()=>new((AddressFamily)34,SocketType.Stream,ProtocolType.Icmp);
+    // Address family 34 is AF_HYPERV, and protocol 1 is HV_PROTOCOL_RAW.
+    internal static Socket Socket()=>new((AddressFamily)34,SocketType.Stream,(ProtocolType)1);
 }
 
 /// <summary>

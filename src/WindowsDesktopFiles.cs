@@ -48,12 +48,12 @@ internal static class WindowsDesktopFiles
         internal bool Submitting;
         internal readonly DateTimeOffset Created = DateTimeOffset.UtcNow;
         /// <summary>
-        /// True only while the session guard is available and the current slot still has the same
+        /// True only while the session guard is available and the current agent still has the same
         /// session and epoch as at detection; any change to either invalidates the chooser.
         /// </summary>
         internal bool SessionValid =>
-            SessionGuard.Available() && ClipboardAgent.Current is { SessionEventsRegistered: true } slot &&
-            slot.Session == Session && slot.SessionEpoch == Epoch;
+            SessionGuard.Available() && ClipboardAgent.Current is { SessionEventsRegistered: true } agent &&
+            agent.Session == Session && agent.SessionEpoch == Epoch;
 
         /// <summary>
         /// Throws file_dialog_changed when the session no longer matches, then passes the window,
@@ -185,11 +185,11 @@ internal static class WindowsDesktopFiles
         // an empty SaveName, which is how Poll tells the kinds apart.
         var fileName = save ? ((ValuePattern)filename.GetCurrentPattern(ValuePattern.Pattern)).Current.Value : "";
         if (save && !AttachmentsRpc.NameValid(fileName)) return null;
-        var session = ClipboardAgent.Current;
-        if (session == null || !session.SessionEventsRegistered) throw new InvalidDataException("file_dialog_session_unavailable");
+        var agent = ClipboardAgent.Current;
+        if (agent == null || !agent.SessionEventsRegistered) throw new InvalidDataException("file_dialog_session_unavailable");
         var stamp = WindowsFileDialogNative.Stamp(owner, window);
         // A folder chooser is never multi-select, even if a list allows it.
-        return new Chooser(owner, window, stamp, directory, multiple && !directory, session.Session, session.SessionEpoch, fileName);
+        return new Chooser(owner, window, stamp, directory, multiple && !directory, agent.Session, agent.SessionEpoch, fileName);
     }
 
     /// <summary>
@@ -253,13 +253,13 @@ internal static class WindowsDesktopFiles
     /// </summary>
     private static void ExpireOpens()
     {
-        var session = ClipboardAgent.Current;
+        var agent = ClipboardAgent.Current;
         var sessionAvailable = SessionGuard.Available();
         foreach (var pair in Opens.ToArray())
         {
-            var sessionIdentity = session is { SessionEventsRegistered: true } &&
-                                  sessionAvailable && pair.Value.Session == session.Session &&
-                                  pair.Value.Epoch == session.SessionEpoch;
+            var sessionIdentity = agent is { SessionEventsRegistered: true } &&
+                                  sessionAvailable && pair.Value.Session == agent.Session &&
+                                  pair.Value.Epoch == agent.SessionEpoch;
             var lifetime = DateTimeOffset.UtcNow - pair.Value.Created;
             if (!sessionIdentity || lifetime >= (pair.Value.Claimed ? TimeSpan.FromMinutes(30) : TimeSpan.FromSeconds(60))) Opens.Remove(pair.Key);
         }
@@ -282,18 +282,18 @@ internal static class WindowsDesktopFiles
         {
             SessionGuard.Assert();
             ExpireOpens();
-            var source = ClipboardAgent.Current;
-            if (source is not { SessionEventsRegistered: true }) throw new InvalidDataException("file_open_request_unavailable");
-            var epoch = source.SessionEpoch;
-            // validate runs between two reads of ClipboardAgent.Current. If the slot object or its
+            var agent = ClipboardAgent.Current;
+            if (agent is not { SessionEventsRegistered: true }) throw new InvalidDataException("file_open_request_unavailable");
+            var epoch = agent.SessionEpoch;
+            // validate runs between two reads of ClipboardAgent.Current. If the agent object or its
             // epoch changed meanwhile, the request is rejected.
             validate();
             var stillCurrent = ClipboardAgent.Current;
-            if (!ReferenceEquals(stillCurrent, source) || source.SessionEpoch != epoch) throw new InvalidDataException("file_open_target_changed");
+            if (!ReferenceEquals(stillCurrent, agent) || agent.SessionEpoch != epoch) throw new InvalidDataException("file_open_target_changed");
             // The cap counts existing and new entries together: 30 queued plus 3 new throws, and
             // none of the three is added.
             if (Opens.Count + absolute.Length > 32) throw new InvalidDataException("file_open_request_limit");
-            foreach (var path in absolute) Opens.Add(Guid.NewGuid().ToString("D"), new(path, action, source.Session, epoch, validate));
+            foreach (var path in absolute) Opens.Add(Guid.NewGuid().ToString("D"), new(path, action, agent.Session, epoch, validate));
         }
     }
 

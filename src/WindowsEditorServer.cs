@@ -204,8 +204,7 @@ internal static class WindowsEditorServer
             // throws and the catch below disposes the editor.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
-            var endpointText = await url.Task.WaitAsync(timeout.Token);
-            var endpoint = new Uri(endpointText);
+            var endpoint = new Uri(await url.Task.WaitAsync(timeout.Token));
             // The port is saved so the next launch for this project asks for the same one.
             await File.WriteAllTextAsync(portFile,
                 endpoint.Port.ToString(CultureInfo.InvariantCulture), Protocol.Utf8, token);
