@@ -154,7 +154,7 @@ internal static class NativeSafetyRpc
         query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
         // The send is outside the try, so a send error reaches Run as "socket" instead of
         // returning false.
-        await client.SendAsync(query.ToArray(), new IPEndPoint(IPAddress.Parse("192.168.127.1"), 53), token);
+        await client.SendAsync(query.ToArray(), new IPEndPoint(IPAddress.Parse(NetworkRuntime.Gateway), 53), token);
         // Counts as answered when the reply has at least a 12-byte header and a nonzero
         // answer-count field at bytes 6–7. No reply within 2 seconds gives false.
         try { var response = await client.ReceiveAsync(timeout.Token); return response.Buffer.Length >= 12 && (response.Buffer[6] != 0 || response.Buffer[7] != 0); } catch (SocketException) { return false; } catch (OperationCanceledException) when (!token.IsCancellationRequested) { return false; }
